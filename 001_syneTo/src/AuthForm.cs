@@ -4,7 +4,6 @@ using lordaLin;
 using lordaLin.EventLog;
 using lordaLin.IpcRequestHandler;
 using lordaLin.ProductInfo;
-using lordaLin.Repository;
 using lordaLin.Resources;
 using lordaLin.Ipc;
 using lordaLin.Security;
@@ -256,6 +255,7 @@ namespace syneTo
 			m_textOtpCode = new TextBox();
 			m_textOtpCode.Font = new Font("Segoe UI", 11.0f);
 			m_textOtpCode.SetBounds(35, 238, 280, 26);
+			m_textOtpCode.KeyPress += m_textOtpCode_KeyPress;
 
 			m_buttonLogin = new Button();
 			m_buttonLogin.Text = Strings.MFALogin;

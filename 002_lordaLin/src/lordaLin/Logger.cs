@@ -53,8 +53,8 @@ namespace lordaLin
             _inner.Write(ToCommonLevel(level), message);
         }
 
-        // 같은 값, 다른 타입 => implicit conversion 지원
-        private static GalleLin.CommonLibrary.Logger.LogLevel ToCommonLevel(LogLevel level) => level;
-        private static GalleLin.CommonLibrary.Logger.LogOutput ToCommonOutput(LogOutput output) => output;
+        // Same values, different types: the enums are cast explicitly.
+        private static GalleLin.CommonLibrary.Logger.LogLevel ToCommonLevel(LogLevel level) => (GalleLin.CommonLibrary.Logger.LogLevel)level;
+        private static GalleLin.CommonLibrary.Logger.LogOutput ToCommonOutput(LogOutput output) => (GalleLin.CommonLibrary.Logger.LogOutput)output;
     }
 }

@@ -15,7 +15,15 @@ namespace lordaLin.EventLog
         Network = 6,
         Database = 7,
         User = 8,
-        Nsc = 9
+        Nsc = 9,
+        Client = Tray,
+        ACCESS_SERVICE = Service,
+        SELTEZA_AGENT = Nsc,
+        CYVOZA = 10,
+        FULL_ACTIVE_DIRECTORY = 11,
+        FULL_ACTIVE_DIRECTORY_AGENT = 12,
+        NPS = 13,
+        SELTEZA_EVENT_LOG_SERVICE = 14
     }
 
     public enum EventLogLanguage
@@ -33,7 +41,9 @@ namespace lordaLin.EventLog
     {
         Info = 1,
         Warn = 2,
-        Error = 3
+        Error = 3,
+        Information = Info,
+        Warning = Warn
     }
 
     /// <summary>
@@ -69,6 +79,8 @@ namespace lordaLin.EventLog
 
         EVENT_LOG_TRAY_STARTED = 2000,
         EVENT_LOG_TRAY_STOPPED = 2001,
+        ClientAppStarted = EVENT_LOG_TRAY_STARTED,
+        ClientAppClosed = EVENT_LOG_TRAY_STOPPED,
 
         EVENT_LOG_AUTH_STARTED = 3000,
         EVENT_LOG_AUTH_SUCCESS = 3001,
@@ -85,6 +97,9 @@ namespace lordaLin.EventLog
         EVENT_LOG_AUTH_PROCESS_STARTED = 3010,
         EVENT_LOG_AUTH_PROCESS_STOPPED = 3011,
         EVENT_LOG_AUTH_PROCESS_START_FAILED = 3012,
+        AUTH_MFA_UI_Started = EVENT_LOG_AUTH_PROCESS_STARTED,
+        AUTH_MFA_UI_Stopped = EVENT_LOG_AUTH_PROCESS_STOPPED,
+        AUTH_MFA_UI_Failed = EVENT_LOG_AUTH_IPC_FAILED,
 
         EVENT_LOG_MFA_USER_REGISTER_STARTED = 3020,
         EVENT_LOG_MFA_USER_REGISTERED = 3021,

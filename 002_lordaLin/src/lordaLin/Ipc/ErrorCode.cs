@@ -10,6 +10,9 @@ namespace lordaLin.Ipc
         /// Zero is the only success value.
         /// </summary>
         SELTEZA_ERROR_SUCCESS = 0,
+        Success = SELTEZA_ERROR_SUCCESS,
+        SUCCESS = SELTEZA_ERROR_SUCCESS,
+        None = SELTEZA_ERROR_SUCCESS,
 
         // TOTP
         TOTP_INVALID_USER_ID = 1001,
@@ -25,6 +28,16 @@ namespace lordaLin.Ipc
         TOTP_USER_NOT_FOUND = 1011,
         TOTP_USER_ALREADY_EXISTS = 1012,
         TOTP_AUTH_FAILED = 1013,
+        OtpFormatFailed = 1014,
+        UnregisteredUser = TOTP_USER_NOT_FOUND,
+        NOT_EXIST_USER = TOTP_USER_NOT_FOUND,
+        MFA_USER_NOT_FOUND = TOTP_USER_NOT_FOUND,
+        InvalidOtpCode = TOTP_INVALID_CODE,
+        OTP_CODE_ERROR = TOTP_INVALID_CODE,
+        OtpVerifyFailed = TOTP_VERIFY_FAILED,
+        OTP_EXPIRED = TOTP_SECRET_NOT_FOUND,
+        OTP_GENERATE_FAILED = TOTP_GENERATE_SECRET_FAILED,
+        MFA_USER_ALREADY_EXISTS = TOTP_USER_ALREADY_EXISTS,
 
         DB_OPEN_FAILED = 2001,
 
@@ -39,8 +52,21 @@ namespace lordaLin.Ipc
         LICENSE_INVALID_EMAIL = 3007,
         LICENSE_NOT_ALLOWED = 3008,
         LICENSE_SERVER_CONNECT_FAILED = 3009,
+        SERVER_ERROR = 3010,
+        SERVER_EMPTY_RESPONSE = 3011,
+        SERVER_INVALID_RESPONSE = 3012,
+        LICENSE_SERVER_ERROR = 3013,
+        LicenseActivationRequired = LICENSE_NOT_ALLOWED,
+        MFA_NO_LICENSE = LICENSE_NOT_ALLOWED,
+        LicenseNotFound = LICENSE_NOT_FOUND,
+        LicenseExpired = LICENSE_EXPIRED,
+        EncryptFailed = LICENSE_SAVE_FAILED,
+        DecryptFailed = LICENSE_LOAD_FAILED,
+        ActivationFailed = LICENSE_INTERNAL_ERROR,
+        SERVER_COMM_ERROR = LICENSE_SERVER_CONNECT_FAILED,
 
         // Option Setting related
         OPTION_SET_FAILED = 4000,
+        SettingsLocked = 4001,
     }
 }
