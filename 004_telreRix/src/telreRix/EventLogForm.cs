@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Forms.Integration;
-using telreRix.ViewModels;
 using telreRix.Views;
 
 namespace telreRix

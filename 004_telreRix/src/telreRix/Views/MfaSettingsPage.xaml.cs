@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using telreRix.Managers;
 using telreRix.Models;
 using lordaLin;
 using lordaLin.IpcRequestHandler;

@@ -382,7 +382,7 @@ namespace telreRix.Views
                     System.Windows.MessageBox.Show(lordaLin.Resources.Strings.SettingsNoChanges, lordaLin.Resources.Strings.SettingsGeneral, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                     return;
                 }
-                var request = new lordaLin.IpcRequestHandler.SetOptionRequest()
+                var request = new SetOptionRequest()
                 {
                     ProductEnabled = productEnabled,
                     AutoUpdateEnabled = autoUpdateEnabled,
