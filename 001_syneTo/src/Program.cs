@@ -55,6 +55,8 @@ namespace syneTo
             Application.EnableVisualStyles();
             // This must run before any window is created, or it throws.
             Application.SetCompatibleTextRenderingDefault(false);
+            // SELTEZA_BVT_UI_LANGUAGE, when set, picks the UI language before the first form.
+            BvtUiCulture.ApplyFromEnvironment();
             
             // ------------------------------------------------
             // SESSION + PIPE INIT

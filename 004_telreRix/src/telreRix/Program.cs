@@ -1,5 +1,8 @@
 using lordaLin;
+using lordaLin.EventLog;
+using lordaLin.Ipc;
 using System;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace telreRix
@@ -49,8 +52,26 @@ namespace telreRix
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // SELTEZA_BVT_UI_LANGUAGE, when set, picks the UI language before the first form.
+            BvtUiCulture.ApplyFromEnvironment();
 
-            Application.Run(new MainTrayForm());
+            // InitTray has initialised EventRepo, and with it ActivityRepo, once the form is built.
+            var trayForm = new MainTrayForm();
+            // The tray owns the activity tables, so blocked remote-access records sent to this
+            // session are stored here. A failed write throws, so no success reply goes back.
+            using (var blockNotifications = new BlockNotificationReceiver(record =>
+            {
+                uint rv = ActivityRepo.Write(record);
+                if (rv != 0)
+                {
+                    throw new InvalidOperationException($"Block notification insert failed: {rv}");
+                }
+                return Task.CompletedTask;
+            }))
+            {
+                blockNotifications.Start();
+                Application.Run(trayForm);
+            }
         }
     }
 }

@@ -22,7 +22,6 @@ namespace lordaLin.Ipc
     /// </summary>
     public sealed class BlockNotificationReceiver : IDisposable
     {
-        private const string PipeName = "SyvaTor.BlockNotification";
         private const string NotificationType = "remote_access_blocked";
         /// <summary>
         /// Limit for one incoming notification in UTF-8 bytes. It is checked both while reading and
@@ -50,11 +49,11 @@ namespace lordaLin.Ipc
 
         /// <summary>
         /// The session id suffix gives each logon session its own pipe, e.g.
-        /// "SyvaTor.BlockNotification.2" for session 2.
+        /// "SeltezaAccess.BlockNotification.2" for session 2.
         /// </summary>
         public BlockNotificationReceiver(Func<ActivityRecord, Task> accept)
             : this(
-                PipeName + "." +
+                BlockNotificationContract.PipePrefix +
                     Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture),
                 accept)
         {

@@ -33,7 +33,7 @@ namespace lordaLin.IpcRequestHandler
         {
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController("syvaTorSvc"))
+                using (var sc = new System.ServiceProcess.ServiceController(Globals.serviceName))
                 {
                     return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
                 }
