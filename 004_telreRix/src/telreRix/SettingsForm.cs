@@ -12,8 +12,6 @@ namespace telreRix
     /// </summary>
     public class SettingsForm : Form
     {
-        static SettingsForm? _instance;
-
         private readonly SettingsView m_view;
 
         public SettingsForm()
@@ -48,25 +46,6 @@ namespace telreRix
             base.OnFormClosing(e);
         }
 
-        public static DialogResult ShowDialogOnce(IWin32Window? owner = null)
-        {
-            if (_instance != null && !_instance.IsDisposed)
-            {
-                if (_instance.WindowState == FormWindowState.Minimized)
-                {
-                    _instance.WindowState = FormWindowState.Normal;
-                }
-                _instance.BringToFront();
-                _instance.Activate();
-                return _instance.DialogResult;
-            }
-            _instance = new SettingsForm();
-            _instance.FormClosed += (s, e) =>
-            {
-                _instance.Dispose();
-                _instance = null;
-            };
-            return owner != null ? _instance.ShowDialog(owner) : _instance.ShowDialog();
-        }
+        public static DialogResult ShowDialogOnce(IWin32Window? owner = null) => DialogOnce<SettingsForm>.Show(owner);
     }
 }
