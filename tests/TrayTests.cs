@@ -31,6 +31,10 @@ namespace Program.Tests
             }
             finally
             {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path);
+                }
                 foreach (var file in Directory.GetFiles(ProductFolder, name + "*"))
                 {
                     File.Delete(file);
@@ -59,6 +63,12 @@ namespace Program.Tests
 
                 Assert.True(OptionReader.TrySave(new OptionInfo { TraySettingsMode = TraySettingsAccessMode.HiddenAndLocked }));
                 Assert.False(OptionReader.IsSettingsAccessAllowed());
+
+                // A file that cannot be written is a failed save, not a silent success.
+                File.Delete(path);
+                Directory.CreateDirectory(path);
+                Assert.False(OptionReader.TrySave(new OptionInfo()));
+                Directory.Delete(path);
 
                 File.WriteAllText(path, "not protected");
                 Assert.False(OptionReader.TryLoad(out option));

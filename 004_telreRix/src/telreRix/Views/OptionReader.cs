@@ -80,8 +80,7 @@ namespace telreRix.Views
 
                 string optionFilePath = Path.Combine(optionFolderPath, optionFileName);
                 string json = JsonConvert.SerializeObject(option, Formatting.Indented);
-                CryptoHelper.TrySave(optionFilePath, json, CryptoHelper.EncryptEntropyKey);
-                return true;
+                return CryptoHelper.TrySave(optionFilePath, json, CryptoHelper.EncryptEntropyKey);
             }
             catch (Exception ex)
             {
