@@ -41,19 +41,10 @@ namespace syneTo
 			m_activateAuthForm?.Invoke();
 		}
 
-		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-		{
-			if (keyData == (Keys.F4 | Keys.Alt))
-			{
-				return true;
-			}
-
-			return base.ProcessCmdKey(ref msg, keyData);
-		}
-
 		protected override void OnFormClosing(FormClosingEventArgs e)
 		{
-			// A user cannot close the blocker; other reasons, such as Windows shutdown, still can.
+			// A user cannot close the blocker, Alt+F4 included; other reasons, such as Windows shutdown,
+			// still can.
 			if (!m_closeRequested && e.CloseReason == CloseReason.UserClosing)
 			{
 				e.Cancel = true;
