@@ -3,8 +3,9 @@ using System.Windows.Forms;
 namespace telreRix
 {
     /// <summary>
-    /// Keeps one dialog of type T open at a time, as EventLogForm.ShowDialogOnce does: a second call
-    /// brings the open one forward and returns its current DialogResult at once.
+    /// Keeps one dialog of type T open at a time: a second call brings the open one forward and
+    /// returns its current DialogResult at once, without waiting for it to close. The closed dialog
+    /// is disposed and forgotten, so a later call builds a fresh one.
     /// </summary>
     internal static class DialogOnce<T> where T : Form, new()
     {

@@ -14,7 +14,6 @@ namespace telreRix
     /// </summary>
     public class EventLogForm : Form
     {
-        private static EventLogForm _instance;
         private EventLogView m_view;
 
         public EventLogForm()
@@ -67,28 +66,6 @@ namespace telreRix
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        public static DialogResult ShowDialogOnce(System.Windows.Forms.IWin32Window owner = null)
-        {
-            if (_instance != null && !_instance.IsDisposed)
-            {
-                if (_instance.WindowState == FormWindowState.Minimized)
-                {
-                    _instance.WindowState = FormWindowState.Normal;
-                }
-                _instance.BringToFront();
-                _instance.Activate();
-                // If a copy is already open, this returns its current DialogResult at once. The
-                // caller does not wait for that copy to close.
-                return _instance.DialogResult;
-            }
-            _instance = new EventLogForm();
-            // The form is disposed and cleared on close so that a later call builds a fresh one.
-            _instance.FormClosed += (s, e) =>
-            {
-                _instance.Dispose();
-                _instance = null;
-            };
-            return owner != null ? _instance.ShowDialog(owner) : _instance.ShowDialog();
-        }
+        public static DialogResult ShowDialogOnce(System.Windows.Forms.IWin32Window owner = null) => DialogOnce<EventLogForm>.Show(owner);
     }
 }
