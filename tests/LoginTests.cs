@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using lordaLin;
 using lordaLin.EventLog;
@@ -18,6 +19,33 @@ namespace Program.Tests
         {
             public ClickableBlocker(Action activate) : base(activate) { }
             public void ClickBlocker() => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+        }
+
+        [Fact]
+        public void AuthFormOtpBoxKeepsOnlyTypedDigits()
+        {
+            // syneTo's Program.Main only logs UI-thread exceptions, such as the keyboard hook that cannot be set here.
+            ThreadExceptionEventHandler logOnly = (s, e) => { };
+            Application.ThreadException += logOnly;
+            int sessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
+            var form = new AuthForm(Globals.GetMFAAuthPipeName(sessionId), new AuthSessionContext { SessionId = sessionId });
+            try
+            {
+                form.Show();
+                var otpBox = (TextBox)typeof(AuthForm).GetField("m_textOtpCode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                // Each key press reaches the box as the WM_CHAR message that typing sends it.
+                var wndProc = typeof(TextBox).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (char key in "a1b2")
+                {
+                    wndProc.Invoke(otpBox, new object[] { Message.Create(otpBox.Handle, 0x0102, (IntPtr)key, IntPtr.Zero) });
+                }
+                Assert.Equal("12", otpBox.Text);
+            }
+            finally
+            {
+                form.Close();
+                Application.ThreadException -= logOnly;
+            }
         }
 
         [Fact]

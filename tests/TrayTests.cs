@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using lordaLin.Resources;
 using lordaLin.Ipc;
 using telreRix;
 using telreRix.Views;
@@ -44,6 +47,29 @@ namespace Program.Tests
                     File.WriteAllBytes(path, saved);
                 }
             }
+        }
+
+        [Fact]
+        public void TrayWithoutLicenseOffersRegistrationAndDisablesTheLicensedEntries()
+        {
+            WithProductFile("license.dat", path =>
+            {
+                var tray = new MainTrayForm();
+                ToolStripItem Item(string name) => (ToolStripItem)typeof(MainTrayForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+                try
+                {
+                    Assert.True(Item("m_licenseMenuItem").Available);
+                    Assert.Equal(Strings.LicRegisterLicense, Item("m_licenseMenuItem").Text);
+                    Assert.False(Item("m_registerMfaItem").Enabled);
+                    Assert.False(Item("m_deleteMfaItem").Enabled);
+                    Assert.False(Item("m_updateItem").Enabled);
+                }
+                finally
+                {
+                    ((NotifyIcon)typeof(MainTrayForm).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).Dispose();
+                    tray.Dispose();
+                }
+            });
         }
 
         [Fact]
