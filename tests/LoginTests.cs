@@ -25,8 +25,8 @@ namespace Program.Tests
         public void AuthFormOtpBoxKeepsOnlyTypedDigits()
         {
             // syneTo's Program.Main only logs UI-thread exceptions, such as the keyboard hook that cannot be set here.
-            ThreadExceptionEventHandler logOnly = (s, e) => { };
-            Application.ThreadException += logOnly;
+            ThreadExceptionEventHandler keepRunning = (s, e) => { };
+            Application.ThreadException += keepRunning;
             int sessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
             var form = new AuthForm(Globals.GetMFAAuthPipeName(sessionId), new AuthSessionContext { SessionId = sessionId });
             try
@@ -44,7 +44,7 @@ namespace Program.Tests
             finally
             {
                 form.Close();
-                Application.ThreadException -= logOnly;
+                Application.ThreadException -= keepRunning;
             }
         }
 

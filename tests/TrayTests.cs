@@ -55,18 +55,18 @@ namespace Program.Tests
             WithProductFile("license.dat", path =>
             {
                 var tray = new MainTrayForm();
-                ToolStripItem Item(string name) => (ToolStripItem)typeof(MainTrayForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+                T Field<T>(string name) => (T)typeof(MainTrayForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
                 try
                 {
-                    Assert.True(Item("m_licenseMenuItem").Available);
-                    Assert.Equal(Strings.LicRegisterLicense, Item("m_licenseMenuItem").Text);
-                    Assert.False(Item("m_registerMfaItem").Enabled);
-                    Assert.False(Item("m_deleteMfaItem").Enabled);
-                    Assert.False(Item("m_updateItem").Enabled);
+                    Assert.True(Field<ToolStripItem>("m_licenseMenuItem").Available);
+                    Assert.Equal(Strings.LicRegisterLicense, Field<ToolStripItem>("m_licenseMenuItem").Text);
+                    Assert.False(Field<ToolStripItem>("m_registerMfaItem").Enabled);
+                    Assert.False(Field<ToolStripItem>("m_deleteMfaItem").Enabled);
+                    Assert.False(Field<ToolStripItem>("m_updateItem").Enabled);
                 }
                 finally
                 {
-                    ((NotifyIcon)typeof(MainTrayForm).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).Dispose();
+                    Field<NotifyIcon>("trayIcon").Dispose();
                     tray.Dispose();
                 }
             });
