@@ -504,10 +504,12 @@ namespace syneTo
 						}
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
 					if (token.IsCancellationRequested)
 						break;
+					Logger.Error("Auth pipe server failed.", ex);
+					token.WaitHandle.WaitOne(1000);
 				}
 				finally
 				{
@@ -840,12 +842,14 @@ namespace syneTo
 					throw new InvalidOperationException("Push MFA attempt is missing.");
 				}
 				m_pushCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+				var pushToken = m_pushCancellation.Token;
 				m_labelMessage.ForeColor = Color.FromArgb(37, 99, 235);
 				m_labelMessage.Text = Strings.PushAuthenticationLinkSent;
-				while (!m_pushCancellation.IsCancellationRequested)
+				while (!pushToken.IsCancellationRequested)
 				{
-					await Task.Delay(1000, m_pushCancellation.Token);
+					await Task.Delay(1000, pushToken);
 					var statusResponse = JObject.Parse(await new IpcRequestHandler().GetPushMfaStatusAsync(m_pushAttemptId));
+					pushToken.ThrowIfCancellationRequested();
 					if (statusResponse.Value<int?>("ErrorCode") != (int)lordaLin.Ipc.ErrorCode.Success)
 					{
 						throw new InvalidOperationException("Push MFA status failed.");
@@ -858,7 +862,7 @@ namespace syneTo
 					if (status == (int)PushMfaStatus.Authenticated)
 					{
 						writeAuthAudit(audit, "success", 0);
-						VerifiedUserId = m_textUserId.Text.Trim();
+						VerifiedUserId = userId;
 						m_pushAttemptId = string.Empty;
 						ExitAuth();
 					}
