@@ -81,6 +81,12 @@ namespace Program.Tests
             Assert.Equal("remote", remote.Source);
             Assert.Equal("cmd.exe /c", remote.TargetCommandLine);
             Assert.Equal(1, remote.CommandLineState);
+
+            // A notification may send text fields as explicit nulls; they are stored as empty text.
+            string nulls = EventLogTests.BlockedRecord.Replace("2026-03-01T10:00:00.000Z", now) + ",\"RemoteIp\":null,\"Method\":null,\"Target\":null";
+            Assert.Equal(0u, lordaLin.Ipc.BlockNotificationReceiver.Parse(EventLogTests.Notification(nulls), out _, out ActivityRecord blocked));
+            Assert.Equal(0u, ActivityRepo.Write(blocked));
+            Assert.Equal("", ActivityRepo.Query(true, null, 10).Single(r => r.Actor == "host\\user").RemoteIp);
         }
 
         [Fact]

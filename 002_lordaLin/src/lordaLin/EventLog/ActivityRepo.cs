@@ -91,9 +91,9 @@ DELETE FROM remote_access_logs WHERE occurred_at < strftime('%Y-%m-%dT%H:%M:%fZ'
             // Each of these fields may hold at most 1023 characters.
             foreach(var value in new[]{row.Actor,row.ActorDevice,row.Target,row.TargetDevice})if(value!=null&&value.Length>=1024)return 206u;
             var p=new Dictionary<string,object>{
-                ["@occurred_at"]=row.OccurredAt,["@kind"]=row.Kind,["@remote_ip"]=row.RemoteIp,["@mfa_user"]=row.MfaUser,["@login_user"]=row.LoginUser,
-                ["@method"]=row.Method,["@result"]=row.Result,["@error_code"]=row.ErrorCode,["@session_key"]=row.SessionKey,["@attempt_id"]=row.AttemptId,
-                ["@actor"]=row.Actor,["@actor_device"]=row.ActorDevice,["@actor_status"]=row.ActorStatus,["@share"]=row.Share,["@target"]=row.Target,["@target_device"]=row.TargetDevice,
+                ["@occurred_at"]=row.OccurredAt,["@kind"]=row.Kind,["@remote_ip"]=row.RemoteIp??"",["@mfa_user"]=row.MfaUser??"",["@login_user"]=row.LoginUser??"",
+                ["@method"]=row.Method??"",["@result"]=row.Result,["@error_code"]=row.ErrorCode,["@session_key"]=row.SessionKey??"",["@attempt_id"]=row.AttemptId??"",
+                ["@actor"]=row.Actor??"",["@actor_device"]=row.ActorDevice??"",["@actor_status"]=row.ActorStatus,["@share"]=row.Share??"",["@target"]=row.Target??"",["@target_device"]=row.TargetDevice??"",
                 ["@target_status"]=row.TargetStatus,["@is_sample"]=row.IsSample?1:0};
             // The match is by exact string content, so this literal must stay identical to the
             // remote INSERT above. Otherwise the two extra parameters are never bound.

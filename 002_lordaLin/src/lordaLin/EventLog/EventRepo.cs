@@ -339,7 +339,7 @@ namespace lordaLin.EventLog
                 // The value is formatted in created_at's own layout so the text comparison matches
                 // time order. A local 09:00 at UTC+9 becomes "…T00:00:00Z". An Unspecified Kind is
                 // treated as local.
-                param["@fromTime"] = fromTime.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                param["@fromTime"] = fromTime.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             }
 
             sql += "ORDER BY created_at DESC, id DESC LIMIT @limit";

@@ -113,7 +113,7 @@ namespace lordaLin.Ipc
                 }
                 string id = (string)obj["event_id"];
                 const int maximumIdBytes = 128;
-                if (string.IsNullOrEmpty(id) || id.Length > maximumIdBytes)
+                if (string.IsNullOrEmpty(id) || Encoding.UTF8.GetByteCount(id) > maximumIdBytes)
                 {
                     return InvalidPayload;
                 }
