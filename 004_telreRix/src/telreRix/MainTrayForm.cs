@@ -267,10 +267,17 @@ namespace telreRix
 
         /// <summary>
         /// Runs a modal dialog with the menu locked. The finally clears the flag before reloading,
-        /// so the menu re-applied by loadLicense is unlocked even if the dialog throws.
+        /// so the menu re-applied by loadLicense is unlocked even if the dialog throws. A call made
+        /// while a dialog is open, such as a double-click on the icon, only brings that dialog
+        /// forward and leaves the unlocking to the call that opened it.
         /// </summary>
         void ShowModalDialog(Action action, ToolStripMenuItem? exceptItem)
         {
+            if (m_trayDialogOpen)
+            {
+                action();
+                return;
+            }
             SetTrayMenuEnabled(false, exceptItem);
 
             try
@@ -712,47 +719,56 @@ namespace telreRix
                 Globals.ExitPipeName);
 
             // One pipe instance at a time, recreated after each client. Each connection reads a
-            // single line, and only the exact text "exit" acts.
+            // single line, and only the exact text "exit" acts. A failure, such as the pipe name
+            // being in use or a broken read, is logged and the listener starts again after a pause.
             Task.Run(async () =>
             {
                 while (!pipeCts.IsCancellationRequested)
                 {
-                    Logger.Info("Exit pipe server waiting connection.");
-
-                    using (var server = new NamedPipeServerStream(
-                        Globals.ExitPipeName,
-                        PipeDirection.In,
-                        1,
-                        PipeTransmissionMode.Message,
-                        PipeOptions.Asynchronous))
+                    try
                     {
-                        // After cancellation this wait throws OperationCanceledException, which
-                        // ends the task.
-                        await server.WaitForConnectionAsync(pipeCts.Token);
-                        Logger.Info("Exit pipe server connected.");
+                        Logger.Info("Exit pipe server waiting connection.");
 
-                        using (var reader = new StreamReader(server, System.Text.Encoding.UTF8))
+                        using (var server = new NamedPipeServerStream(
+                            Globals.ExitPipeName,
+                            PipeDirection.In,
+                            1,
+                            PipeTransmissionMode.Message,
+                            PipeOptions.Asynchronous))
                         {
-                            // Null when the client disconnects without sending a line; it is then
-                            // ignored like any other text.
-                            var message = await reader.ReadLineAsync();
-                            Logger.Info("Exit pipe server command received. command={0}", message);
+                            // After cancellation this wait throws OperationCanceledException, which
+                            // ends the task.
+                            await server.WaitForConnectionAsync(pipeCts.Token);
+                            Logger.Info("Exit pipe server connected.");
 
-                            if (message == "exit")
+                            using (var reader = new StreamReader(server, System.Text.Encoding.UTF8))
                             {
-                                // The tray icon and Application.Exit belong to the UI thread, so
-                                // the work is posted to it.
-                                this.BeginInvoke(new Action(() =>
+                                // Null when the client disconnects without sending a line; it is then
+                                // ignored like any other text.
+                                var message = await reader.ReadLineAsync();
+                                Logger.Info("Exit pipe server command received. command={0}", message);
+
+                                if (message == "exit")
                                 {
-                                    Logger.Info("Exit command processing started.");
-                                    trayIcon.Visible = false;
-                                    trayIcon.Dispose();
-                                    pipeCts.Cancel();
-                                    Application.Exit();
-                                    Logger.Info("Exit command Application.Exit requested.");
-                                }));
+                                    // The tray icon and Application.Exit belong to the UI thread, so
+                                    // the work is posted to it.
+                                    this.BeginInvoke(new Action(() =>
+                                    {
+                                        Logger.Info("Exit command processing started.");
+                                        trayIcon.Visible = false;
+                                        trayIcon.Dispose();
+                                        pipeCts.Cancel();
+                                        Application.Exit();
+                                        Logger.Info("Exit command Application.Exit requested.");
+                                    }));
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex) when (!pipeCts.IsCancellationRequested)
+                    {
+                        Logger.Error("Exit pipe server failed. error={0}", ex.Message);
+                        await Task.Delay(1000, pipeCts.Token);
                     }
                 }
                 Logger.Info("Exit pipe server task stopped.");

@@ -30,6 +30,11 @@ public partial class MfaSettingsPage : UserControl
     private bool m_showAuthenticationMethod;
     private bool m_localMfaCreationAllowed = true;
     /// <summary>
+    /// Incremented on every load so that a load overtaken by a newer one while it awaits the
+    /// runtime status adds no rows.
+    /// </summary>
+    private int m_loadRequest;
+    /// <summary>
     /// User ids compare case-insensitively; this map is the enabled state as loaded, while the
     /// current map records toggles since.
     /// </summary>
@@ -57,6 +62,7 @@ public partial class MfaSettingsPage : UserControl
     private async void LoadUsers()
     {
         await Task.CompletedTask;
+        var request = ++m_loadRequest;
         UserListPanel.Children.Clear();
         MfaUserDeleteButton.IsEnabled = false;
         // Both maps are cleared on every load, so enabled changes only cover the page shown;
@@ -70,6 +76,8 @@ public partial class MfaSettingsPage : UserControl
         // Must run before the rows are built: CreateUserRow reads the column flags, the
         // creation-allowed flag and the runtime fields this fills on each user.
         await LoadRuntimeStatusAsync(userInfos);
+        if (request != m_loadRequest)
+            return;
 
         foreach (var userInfo in userInfos)
         {
@@ -353,11 +361,11 @@ public partial class MfaSettingsPage : UserControl
     private void MfaUserRegisterButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         bool created = RegisterMfaForm.ShowDialogOnce(null);
-        // The page is reset even when nothing was created, but the list is only reloaded after a
-        // creation.
-        m_pageIndex = 1;
+        // The list goes back to page 1 and reloads only after a creation; a cancel keeps the page
+        // shown.
         if (created)
         {
+            m_pageIndex = 1;
             LoadUsers();
         }
     }
