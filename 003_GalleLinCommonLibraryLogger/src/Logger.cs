@@ -123,7 +123,7 @@ namespace GalleLin.CommonLibrary.Logger
                                 FileShare.ReadWrite),
                             new UTF8Encoding(false))
                         {
-                            AutoFlush = true
+                            AutoFlush = false
                         };
 
                         // Append mode may reopen an existing file, so size tracking starts from
@@ -397,7 +397,7 @@ namespace GalleLin.CommonLibrary.Logger
                         FileShare.ReadWrite),
                     new UTF8Encoding(false))
                 {
-                    AutoFlush = true
+                    AutoFlush = false
                 };
 
                 _currentFileSize = new FileInfo(_logFilePath).Length;
